@@ -1,0 +1,32 @@
+namespace MelveVo.Plugin.Payments.SquareWebPayments.Extensions;
+
+public static class StringExtensions {
+    public static string FixIllegalJavaScriptChars(this string text) {
+        if (string.IsNullOrEmpty(text)) {
+            return text;
+        }
+
+        text = text.Replace("\\'", "\\");
+        return text;
+    }
+
+    public static string PrepareSquareValue(this string value, bool sanbox) {
+        if (string.IsNullOrWhiteSpace(value)) {
+            return string.Empty;
+        }
+
+        if (sanbox) {
+            if (value.StartsWith("pk_")) {
+                return value;
+            }
+
+            return "pk_" + value;
+        }
+
+        if (value.StartsWith("pk_")) {
+            return value.Substring(8);
+        }
+
+        return value;
+    }
+}
