@@ -19,6 +19,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments
         public string ErrorMessage = "";
 
         private string pluginKey;
+        private const string Config = "Config";
 
         public TestDataPlugin()
         {

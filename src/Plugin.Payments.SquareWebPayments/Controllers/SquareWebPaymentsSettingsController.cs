@@ -13,7 +13,6 @@ using Nop.Services.Messages;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc;
@@ -26,9 +25,6 @@ using MelveVo.Plugin.Payments.SquareWebPayments.Services;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Infrastructure;
-using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Areas.Admin.Models.Payments;
-using Nop.Web.Areas.Admin.Models.Plugins;
 using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace MelveVo.Plugin.Payments.SquareWebPayments.Controllers;

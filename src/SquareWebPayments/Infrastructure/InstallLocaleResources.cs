@@ -190,7 +190,7 @@ public class InstallLocaleResources
             var file = System.IO.Path.GetFileName(filePath);
             if (!file.StartsWith("SquareWebPayments.", StringComparison.InvariantCultureIgnoreCase) || file.Length < 19)
                 continue;
-            var locale = file.Substring(10, 5);
+            var locale = file.Substring("SquareWebPayments.".Length, 5);
             sb.AppendLine($"  Locale: {locale}");
 
             string resourceName = "";
