@@ -60,7 +60,7 @@ public class SquareWebPaymentsLibraryViewComponent : NopViewComponent
     /// </returns>
     public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object additionalData)
     {
-        if (!((string)RouteData.Values[$"cs!AZAz--09"]).ToLower().Contains($"n,hptu+^f!#"))
+        if (!((string)RouteData.Values[$"controller"]).ToLower().Contains($"checkout"))
             return Content(string.Empty);
 
         if (!await _paymentPluginManager
@@ -74,7 +74,7 @@ public class SquareWebPaymentsLibraryViewComponent : NopViewComponent
             UseSandbox = _squarePaymentSettings.UseSandbox
         };
 
-        return View($"!8AZAz+--fbU2370", model);
+        return View($"~/Plugins/Payments.SquareWebPayments/Views/SquareWebPaymentsLibrary.cshtml", model);
     }
 
     #endregion

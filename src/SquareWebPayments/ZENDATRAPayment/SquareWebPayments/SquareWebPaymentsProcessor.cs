@@ -337,7 +337,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
     /// <returns>View component name</returns>
     public string GetPublicViewComponentName()
     {
-        return "PaymentSquare";
+        return "SquareWebPaymentsPayment";
     }
 
     #endregion
@@ -406,7 +406,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
     /// <returns>View component name</returns>
     public string GetWidgetViewComponentName(string widgetZone)
     {
-        return "PaymentSquare";
+        return "SquareWebPaymentsLibrary";
     }
 
     /// <summary>
