@@ -270,7 +270,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
             }
         }
 
-        return View(GetResponse("ConfigurationView"), _squarePaymentSettings);
+        return View("~/Plugins/Payments.SquareWebPayments/Views/Configure.cshtml", _squarePaymentSettings);
     }
 
     [HttpPost]
@@ -313,6 +313,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
 
         await _settingService.SaveSettingAsync(squarePaymentSettings, x => x.showDebugInfo, 0, false);
         await _settingService.SaveSettingAsync(squarePaymentSettings, x => x.SerialNumber, 0, false);
+        await _settingService.SetSettingAsync(PluginLog.SystemName3, squarePaymentSettings.SerialNumber, 0, false);
 
         await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.ApplicationID, model.ApplicationID_OverrideForStore, storeScope, false);
         await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.PersonalAccessToken, model.PersonalAccessToken_OverrideForStore, storeScope, false);

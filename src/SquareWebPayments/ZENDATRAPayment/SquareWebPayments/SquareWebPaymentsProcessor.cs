@@ -328,7 +328,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/ZENDATRASquarePayment/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/SquareWebPaymentsSettings/Configure";
     }
 
     /// <summary>
