@@ -1,7 +1,12 @@
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.SquareWebPayments;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
+using Nop.Data;
 using Nop.Services.Configuration;
+using Square;
+using Square.Models;
 using Xunit;
 
 namespace Tests;
@@ -42,6 +47,21 @@ public class StoreFixture : WebApplicationFactory<Program>
             form[name] = value;
         return await PostAsync(client, ConfigureUrl, form.Select(field => (field.Key, field.Value)).ToArray());
     }
+
+    /// <summary>Opens the checkout and posts the payment form; the order placed, if any</summary>
+    public async Task<(string Html, Order Order)> PlaceOrderAsync(HttpClient client = null, string token = "cnon:card-nonce-ok")
+    {
+        client ??= Browser();
+        await client.GetAsync("/Checkout/PaymentInfo");
+        var html = await PostAsync(client, "/Checkout/PaymentInfo", token == null ? [] : [("Token", token)]);
+        var id = Regex.Match(html, "order-id\">(\\d+)<").Groups[1].Value;
+        return (html, id == "" ? null : Get<IRepository<Order>>().Table.Single(order => order.Id == int.Parse(id)));
+    }
+
+    /// <summary>The payment as the Square stand-in holds it</summary>
+    public static async Task<Payment> SquarePaymentAsync(string paymentId) =>
+        (await new SquareClient.Builder().Environment(Square.Environment.Sandbox).AccessToken(SandboxToken).Build()
+            .PaymentsApi.GetPaymentAsync(paymentId)).Payment;
 }
 
 [CollectionDefinition(nameof(StoreFixture))]

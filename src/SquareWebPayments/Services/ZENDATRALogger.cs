@@ -46,6 +46,7 @@ public class ZENDATRALogger
             catch
             { }
 
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath));
             using (var fs = new FileStream(_filePath, FileMode.Append, FileAccess.Write, FileShare.Read))
             {
                 using (var sw = new StreamWriter(fs))

@@ -155,7 +155,10 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Services
             if ((billingAddress is null && shippingAddress is null) || string.IsNullOrEmpty(buyerEmail))
                 await _logger.WarningAsync("SquarePayments: Customer did not provide either a Billing Address, or Shipping Address and an E-Mail Address.", null, customer);
 
-            int orderTotalAmt = (int)(paymentRequest.OrderTotal * 100);
+            var orderTotalValue = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(paymentRequest.OrderTotal, currencyCurrent);
+            if ((await _settingService.LoadSettingAsync<ShoppingCartSettings>(paymentRequest.StoreId)).RoundPricesDuringCalculation)
+                orderTotalValue = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(orderTotalValue, currencyCurrent);
+            int orderTotalAmt = (int)(orderTotalValue * 100);
             var orderTotal = new Money(orderTotalAmt, currencyCurrent.CurrencyCode);
 
             var cartItems = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, paymentRequest.StoreId);
