@@ -1,3 +1,4 @@
+// The example store (nopCommerce's part): the store front and the checkout, calling the payment method as nopCommerce does.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Customers;

@@ -1,3 +1,4 @@
+// The example store (nopCommerce's part): the admin pages the plug-in links to or relies on.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
