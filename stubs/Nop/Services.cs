@@ -242,7 +242,7 @@ namespace Nop.Services.Configuration
                 ?? (loadSharedValueIfNotFound && storeId > 0 ? settings.FirstOrDefault(s => s.StoreId == 0) : null);
         }
 
-        public async Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
+        public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
         {
             var settings = new T();
             foreach (var property in typeof(T).GetProperties().Where(p => p.CanWrite))
@@ -251,7 +251,7 @@ namespace Nop.Services.Configuration
                 if (setting != null)
                     property.SetValue(settings, FromText(setting.Value, property.PropertyType));
             }
-            return await Task.FromResult(settings);
+            return Task.FromResult(settings);
         }
 
         public async Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new()
