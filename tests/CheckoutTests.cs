@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Payments.SquareWebPayments;
 using MelveVo.Plugin.Payments.SquareWebPayments.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Playwright;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
@@ -100,6 +101,62 @@ public class CheckoutTests(StoreFixture store)
             paymentSettings.ActivePaymentMethodSystemNames.Add(PluginLog.SystemName);
             await settingService.SaveSettingAsync(paymentSettings);
         }
+    }
+
+    /// <summary>Square's browser script as the test's browser gets it: a card that tokenizes and a buyer that verifies</summary>
+    private const string SquareScript = """
+        window.Square = { payments: function () { return {
+            paymentRequest: function (request) { return request; },
+            card: function () { return Promise.resolve({ attach: function () { }, tokenize: function () { return Promise.resolve({ status: 'OK', token: 'cnon:card-nonce-ok' }); } }); },
+            verifyBuyer: function () { return Promise.resolve({ token: 'verf:ok' }); }
+        }; } };
+        """;
+
+    [Fact]
+    public async Task InABrowserThePaymentFormStartsAfterSquaresScriptAndPlacesTheOrder()
+    {
+        await store.ConfigureAsync();
+        await store.Get<IGenericAttributeService>().SaveAttributeAsync(Customer, SquarePaymentDefaults.PaymentToken, (string)null, 1);
+        var client = store.Browser();
+        using var playwright = await Playwright.CreateAsync();
+        await using var browser = await playwright.Chromium.LaunchAsync(new() { ExecutablePath = "/usr/bin/chromium" });
+        var page = await browser.NewPageAsync();
+        // the store answers through the test host, and Square's script comes from the test
+        await page.RouteAsync("**/*", async route =>
+        {
+            if (route.Request.Url.Contains("squarecdn"))
+            {
+                await route.FulfillAsync(new() { ContentType = "text/javascript", Body = SquareScript });
+                return;
+            }
+            var request = new HttpRequestMessage(new HttpMethod(route.Request.Method), new Uri(route.Request.Url).PathAndQuery);
+            if (route.Request.PostDataBuffer is { } body)
+                request.Content = new ByteArrayContent(body) { Headers = { { "Content-Type", route.Request.Headers["content-type"] } } };
+            var response = await client.SendAsync(request);
+            await route.FulfillAsync(new()
+            {
+                Status = (int)response.StatusCode,
+                Headers = response.Headers.Concat(response.Content.Headers).ToDictionary(header => header.Key, header => string.Join(",", header.Value)),
+                BodyBytes = await response.Content.ReadAsByteArrayAsync()
+            });
+        });
+
+        await page.GotoAsync("http://store.test/Checkout/PaymentInfo");
+        await page.ClickAsync("button[type=submit]");
+        Assert.Matches("order-id\">\\d+<", await page.ContentAsync());
+
+        // loaded into a page that has finished loading, as a one-page checkout loads its payment step (in a new session)
+        client = store.Browser();
+        await page.GotoAsync("http://store.test/Checkout/PaymentInfo");
+        await page.EvaluateAsync("""
+            async () => {
+                var step = new DOMParser().parseFromString(await (await fetch('/Checkout/PaymentInfo')).text(), 'text/html').querySelector('form');
+                document.querySelector('form').replaceWith(step);
+                step.querySelectorAll('script').forEach(script => { var run = document.createElement('script'); run.text = script.text; script.replaceWith(run); });
+            }
+            """);
+        await page.ClickAsync("button[type=submit]");
+        Assert.Matches("order-id\">\\d+<", await page.ContentAsync());
     }
 
     [Fact]
