@@ -26,20 +26,36 @@ public class CheckoutTests(StoreFixture store)
     public async Task PaymentFormCarriesTheAccountTheTotalsTheAddressAndTheEnabledWallets()
     {
         await store.ConfigureAsync(("EnableGooglePay", "true"), ("EnableACHBankTransfer", "true"));
-
-        var html = await store.Browser().GetStringAsync("/Checkout/PaymentInfo");
+        var address = store.Get<IRepository<Nop.Core.Domain.Common.Address>>().Table.First();
+        address.Address2 = "Building 'B'";
+        string html;
+        try
+        {
+            html = await store.Browser().GetStringAsync("/Checkout/PaymentInfo");
+        }
+        finally
+        {
+            address.Address2 = null;
+        }
 
         Assert.Contains("<p>Pay by card, Google Pay, Apple Pay, Afterpay or ACH bank transfer with Square</p>", html);
         Assert.Contains("{\"applicationId\":\"pk_sandbox-sq0idb-app\",\"locationId\":\"LSANDBOXMAIN01\",\"onePage\":false,\"googlePay\":true,\"applePay\":false,\"afterpay\":false,\"ach\":true,", html);
-        Assert.Contains("\"currencyCode\":\"USD\",\"total\":{\"amount\":\"49.99\",\"label\":\"Total\"},\"lineItems\":[{\"label\":\"Shipping Ground\",\"amount\":\"5.00\"}]", html);
-        Assert.Contains("\"billingContact\":{\"givenName\":\"John\",\"familyName\":\"Smith\",\"email\":\"john.smith@example.com\",\"phone\":\"12345678\"," +
-            "\"addressLines\":[\"21 West 52nd Street\",null],\"city\":\"New York\",\"state\":\"NY\",\"postalCode\":\"10021\",\"countryCode\":\"US\"}", html);
+        Assert.Contains("\"currencyCode\":\"USD\",\"total\":{\"amount\":\"49.99\",\"label\":\"Total\"},\"lineItems\":[{\"amount\":\"5.00\"}]", html);
+        Assert.Contains("config.paymentRequest.countryCode = 'US';", html);
+        Assert.Contains("config.paymentRequest.lineItems[0].label = 'Shipping Ground';", html);
+        Assert.Contains("givenName: 'John', familyName: 'Smith', email: 'john.smith@example.com', phone: '12345678',", html);
+        // an apostrophe is escaped in its single-quoted string
+        Assert.Contains("addressLines: ['21 West 52nd Street', 'Building \\'B\\''], city: 'New York', state: 'NY',", html);
+        Assert.Contains("postalCode: '10021', countryCode: config.paymentRequest.countryCode", html);
         Assert.Contains("<div id=\"square-google-pay\"></div>", html);
         Assert.DoesNotContain("id=\"square-apple-pay\"", html);
         foreach (var field in new[] { "Token", "VerificationToken", "Errors" })
             Assert.Contains($"<input type=\"hidden\" name=\"{field}\" />", html);
         // under a one-page checkout plug-in's controller
         Assert.Contains("\"onePage\":true", await store.Browser().GetStringAsync("/OnePageCheckout/PaymentInfo"));
+        // a production application id loses its "pk_" prefix
+        await store.ConfigureAsync(("UseSandbox", "false"), ("PersonalAccessToken", "EAAAEproduction-demo-access-token"), ("ApplicationID", "pk_sq0idp-app"));
+        Assert.Contains("{\"applicationId\":\"sq0idp-app\"", await store.Browser().GetStringAsync("/Checkout/PaymentInfo"));
     }
 
     [Fact]
@@ -189,6 +205,10 @@ public class CheckoutTests(StoreFixture store)
         (_, order) = await store.PlaceOrderAsync(client, token: null);
         Assert.NotNull(order);
         Assert.Null(await store.Get<IGenericAttributeService>().GetAttributeAsync<string>(Customer, SquarePaymentDefaults.PaymentToken, 1));
+        // the next checkout in the same session needs a fresh token
+        (html, order) = await store.PlaceOrderAsync(client, token: null);
+        Assert.Null(order);
+        Assert.Contains("The payment token is required", html);
     }
 
     [Theory]
@@ -240,6 +260,7 @@ public class CheckoutTests(StoreFixture store)
     public async Task WithMultiCurrencyTheChargeIsTheFormsAmountInTheWorkingCurrency()
     {
         var client = store.Browser();
+        var euro = store.Get<IRepository<Nop.Core.Domain.Directory.Currency>>().Table.Single(currency => currency.CurrencyCode == "EUR");
         await StoreFixture.PostAsync(client, "/Home/Currency", ("currencyId", "2"));
         try
         {
@@ -248,13 +269,19 @@ public class CheckoutTests(StoreFixture store)
             var (_, order) = await store.PlaceOrderAsync(client);
             Assert.Contains("\"currencyCode\":\"EUR\",\"total\":{\"amount\":\"44.99\"", html);
             Assert.Equal(new Money(4499, "EUR"), (await StoreFixture.SquarePaymentAsync(order.CaptureTransactionId)).AmountMoney);
+            // refunded at the order's rate after the rate has changed
+            euro.Rate = 0.8m;
+            Assert.Contains($"Refund of order #{order.Id}: Refunded", await StoreFixture.PostAsync(client, $"/Admin/Order/Refund/{order.Id}"));
+            Assert.Equal(new Money(4499, "EUR"), (await StoreFixture.SquarePaymentAsync(order.CaptureTransactionId)).RefundedMoney);
 
             await store.ConfigureAsync(("SupportMultiCurrency", "false"));
+            Assert.Contains("\"currencyCode\":\"USD\",\"total\":{\"amount\":\"49.99\"", await client.GetStringAsync("/Checkout/PaymentInfo"));
             (_, order) = await store.PlaceOrderAsync(client);
             Assert.Equal(new Money(4999, "USD"), (await StoreFixture.SquarePaymentAsync(order.CaptureTransactionId)).AmountMoney);
         }
         finally
         {
+            euro.Rate = 0.9m;
             await StoreFixture.PostAsync(client, "/Home/Currency", ("currencyId", "1"));
         }
     }

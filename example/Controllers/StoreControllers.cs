@@ -93,6 +93,7 @@ public class CheckoutController : Controller
             CustomerId = request.CustomerId,
             PaymentMethodSystemName = _paymentMethod.PluginDescriptor.SystemName,
             CustomerCurrencyCode = (await _workContext.GetWorkingCurrencyAsync()).CurrencyCode,
+            CurrencyRate = (await _workContext.GetWorkingCurrencyAsync()).Rate,
             OrderTotal = request.OrderTotal,
             PaymentStatus = result.NewPaymentStatus,
             AuthorizationTransactionId = result.AuthorizationTransactionId,

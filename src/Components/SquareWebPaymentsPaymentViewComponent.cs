@@ -115,16 +115,14 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Components
             var orderTotal = cartSubTotalAmount.Value;
             var shippingAmount = shippingTotal.shippingTotal.GetValueOrDefault();
 
-            //convert from primary store currency to customer's currency
+            //convert from primary store currency to the charged currency (the customer's with multi-currency support)
             var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
             //workaround
             if(_squarePaymentSettings.SupportMultiCurrency) currency = await _workContext.GetWorkingCurrencyAsync();
-            var currentCurrency = await _workContext.GetWorkingCurrencyAsync();
-            orderTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotal, currentCurrency);
+            orderTotal = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotal, currency);
             if (_shoppingCartSettings.RoundPricesDuringCalculation)
                 orderTotal = await _priceCalculationService.RoundPriceAsync(orderTotal, currency);
-            currentCurrency = await _workContext.GetWorkingCurrencyAsync();
-            shippingAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingAmount, currentCurrency);
+            shippingAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingAmount, currency);
             if (_shoppingCartSettings.RoundPricesDuringCalculation)
                 shippingAmount = await _priceCalculationService.RoundPriceAsync(shippingAmount, currency);
             if (_showDebugInfo)

@@ -165,6 +165,7 @@ namespace Nop.Core.Domain.Orders
         public int CustomerId { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
+        public decimal CurrencyRate { get; set; }
         public decimal OrderTotal { get; set; }
         public decimal RefundedAmount { get; set; }
         public PaymentStatus PaymentStatus { get; set; }

@@ -224,7 +224,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Services
                     var sb = new StringBuilder();
                     sb.AppendLine($"    Code: { error }");
                     sb.AppendLine($"  Errors:");
-                    foreach (Error err in ex.Errors)
+                    foreach (Error err in ex.Errors ?? new List<Error>())
                     {
                         sb.AppendLine($"    Code: { err.Code } Detail: {err.Detail}");
                     }
@@ -356,7 +356,10 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Services
             if (squarePaymentSettings.SupportMultiCurrency)
                 currencyCurrent = await _currencyService.GetCurrencyByCodeAsync(refundPaymentRequest.Order.CustomerCurrencyCode);
 
-            amountToRefund = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amountToRefund, currencyCurrent);
+            // with multi-currency support, at the rate the order was placed at
+            amountToRefund = squarePaymentSettings.SupportMultiCurrency
+                ? amountToRefund * refundPaymentRequest.Order.CurrencyRate
+                : await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amountToRefund, currencyCurrent);
 
             if (shoppingCartSettings.RoundPricesDuringCalculation)
                 amountToRefund = await Nop.Core.Infrastructure.EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amountToRefund, currencyCurrent);
@@ -372,7 +375,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Services
 
             var squareClient = CreateSquareClient(squarePaymentSettings);
 
-            var refundAmount = new Money((int)(amountToRefund * 100m), currencyCurrent.CurrencyCode);
+            var refundAmount = new Money((int)(amountToRefund * 100m), currencyCurrent?.CurrencyCode ?? refundPaymentRequest.Order.CustomerCurrencyCode);
             Square.Models.RefundPaymentRequest refundRequest = new Square.Models.RefundPaymentRequest(
                 idempotencyKey: Guid.NewGuid().ToString(), amountMoney: refundAmount, paymentId: refundPaymentRequest.Order.CaptureTransactionId);
 

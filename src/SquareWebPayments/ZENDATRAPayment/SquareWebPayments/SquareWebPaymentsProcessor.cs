@@ -555,6 +555,9 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
         //get current user
         var customer = await _workContext.GetCurrentCustomerAsync();
 
+        _httpContextAccessor?.HttpContext?.Session?.Remove(SquarePaymentDefaults.PaymentToken);
+        _httpContextAccessor?.HttpContext?.Session?.Remove(SquarePaymentDefaults.VerificationToken);
+
         var attributes = await _genericAttributeService.GetAttributesForEntityAsync(customer.Id, "Customer");
 
         foreach (var attribute in attributes)

@@ -6,7 +6,7 @@ public static class StringExtensions {
             return text;
         }
 
-        text = text.Replace("\\'", "\\");
+        text = text.Replace("\\", "\\\\").Replace("'", "\\'");
         return text;
     }
 
@@ -24,7 +24,7 @@ public static class StringExtensions {
         }
 
         if (value.StartsWith("pk_")) {
-            return value.Substring(8);
+            return value.Substring(3);
         }
 
         return value;
