@@ -156,6 +156,7 @@ namespace Nop.Core.Infrastructure
         long FileLength(string path);
         void DeleteFile(string filePath);
         IEnumerable<string> EnumerateFiles(string directoryPath, string searchPattern, bool topDirectoryOnly = true);
+        string[] GetDirectories(string path, string searchPattern, bool topDirectoryOnly);
         Task<byte[]> ReadAllBytesAsync(string filePath);
     }
 
@@ -186,6 +187,12 @@ namespace Nop.Core.Infrastructure
         public IEnumerable<string> EnumerateFiles(string directoryPath, string searchPattern, bool topDirectoryOnly = true)
         {
             return Directory.EnumerateFiles(directoryPath, searchPattern,
+                topDirectoryOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
+        }
+
+        public string[] GetDirectories(string path, string searchPattern, bool topDirectoryOnly)
+        {
+            return Directory.GetDirectories(path, searchPattern,
                 topDirectoryOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories);
         }
 

@@ -53,7 +53,8 @@ public class SquareWebPaymentsSettingsController : BasePluginController
             IStoreContext storeContext,
             IStoreService storeService,
             IWebHelper webHelper,
-            SquarePaymentManager squarePaymentManager)
+            SquarePaymentManager squarePaymentManager,
+            SquareWebPaymentsSettings squarePaymentSettings)
     {
         _settingService = settingService;
         _permissionService = permissionService;
@@ -64,6 +65,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
         _webHelper = webHelper;
         _squarePaymentManager = squarePaymentManager;
         _testDataPlugin = new();
+        _isDebugRequest = squarePaymentSettings.showDebugInfo;
         _zendatraLogger = new(_isDebugRequest);
     }
 
@@ -121,7 +123,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
         var shadowPath = fileProvider.MapPath(NopPluginDefaults.ShadowCopyPath);
         strInfo.AppendLine($"ori === file path: {currentDll}, version: {currentVersion}");
 
-        foreach (var item in fileProvider.EnumerateFiles(fileProvider.MapPath(NopPluginDefaults.Path), "*", true))
+        foreach (var item in fileProvider.GetDirectories(fileProvider.MapPath(NopPluginDefaults.Path), "*", true))
         {
             if (item.Equals(shadowPath, StringComparison.InvariantCultureIgnoreCase))
             {
@@ -230,7 +232,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
                     var location = locations.First(); ;
                     squarePaymentSettings.LocationId = location.Id;
                     _squarePaymentSettings.LocationId = location.Id;
-                    await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.LocationId, _squarePaymentSettings.LocationId_OverrideForStore, storeScope, false);
+                    await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.LocationId, await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.LocationId, storeScope), storeScope, false);
                 }
             }
             else

@@ -35,7 +35,7 @@ public class ZENDATRALogger
         {
             if (!_showDebugInfo)
                 return;
-            message = string.Format("{0}{1} - {2}", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"), Environment.NewLine, message);
+            message = string.Format("{0}{1} - {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Environment.NewLine, message);
             try
             {
                 if (_fileProvider.FileExists(_filePath) && _fileProvider.FileLength(_filePath) > 10485760L)
