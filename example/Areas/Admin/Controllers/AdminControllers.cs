@@ -77,6 +77,10 @@ public class OrderController : Controller
 
     public IActionResult List() => View(nameof(List), _orderRepository.Table.OrderByDescending(order => order.Id).ToList());
 
+    /// <summary>A result with errors fails the operation, as nopCommerce's order processing treats it</summary>
+    private static T Checked<T>(T result) where T : PaymentResult =>
+        result.Success ? result : throw new NopException(string.Join(" ", result.Errors));
+
     private async Task<IActionResult> ProcessAsync(int id, string operation, Func<Order, Task> process)
     {
         var order = _orderRepository.Table.FirstOrDefault(o => o.Id == id);
@@ -95,7 +99,7 @@ public class OrderController : Controller
     [HttpPost]
     public Task<IActionResult> Capture(int id) => ProcessAsync(id, "Capture", async order =>
     {
-        var result = await _paymentMethod.CaptureAsync(new CapturePaymentRequest { Order = order });
+        var result = Checked(await _paymentMethod.CaptureAsync(new CapturePaymentRequest { Order = order }));
         order.CaptureTransactionId = result.CaptureTransactionId;
         order.PaymentStatus = result.NewPaymentStatus;
     });
@@ -103,7 +107,7 @@ public class OrderController : Controller
     [HttpPost]
     public Task<IActionResult> Refund(int id) => ProcessAsync(id, "Refund", async order =>
     {
-        var result = await _paymentMethod.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = order.OrderTotal });
+        var result = Checked(await _paymentMethod.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = order.OrderTotal }));
         order.RefundedAmount += order.OrderTotal;
         order.PaymentStatus = result.NewPaymentStatus;
     });
@@ -111,7 +115,7 @@ public class OrderController : Controller
     [HttpPost]
     public Task<IActionResult> PartialRefund(int id, decimal amount) => ProcessAsync(id, "Partial refund", async order =>
     {
-        var result = await _paymentMethod.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amount, IsPartialRefund = true });
+        var result = Checked(await _paymentMethod.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amount, IsPartialRefund = true }));
         order.RefundedAmount += amount;
         // fully refunded by parts: Refunded
         order.PaymentStatus = order.RefundedAmount == order.OrderTotal && result.NewPaymentStatus == PaymentStatus.PartiallyRefunded
@@ -121,7 +125,7 @@ public class OrderController : Controller
 
     [HttpPost]
     public Task<IActionResult> Void(int id) => ProcessAsync(id, "Void", async order =>
-        order.PaymentStatus = (await _paymentMethod.VoidAsync(new VoidPaymentRequest { Order = order })).NewPaymentStatus);
+        order.PaymentStatus = Checked(await _paymentMethod.VoidAsync(new VoidPaymentRequest { Order = order })).NewPaymentStatus);
 }
 
 /// <summary>The system log (ILogger's entries)</summary>
