@@ -86,14 +86,15 @@ public class CheckoutController : Controller
         if (!result.Success)
             return await PaymentInfoViewAsync(cart, result.Errors);
 
+        var currency = await _workContext.GetWorkingCurrencyAsync();
         var order = new Order
         {
             OrderGuid = request.OrderGuid,
             StoreId = request.StoreId,
             CustomerId = request.CustomerId,
             PaymentMethodSystemName = _paymentMethod.PluginDescriptor.SystemName,
-            CustomerCurrencyCode = (await _workContext.GetWorkingCurrencyAsync()).CurrencyCode,
-            CurrencyRate = (await _workContext.GetWorkingCurrencyAsync()).Rate,
+            CustomerCurrencyCode = currency.CurrencyCode,
+            CurrencyRate = currency.Rate,
             OrderTotal = request.OrderTotal,
             PaymentStatus = result.NewPaymentStatus,
             AuthorizationTransactionId = result.AuthorizationTransactionId,
