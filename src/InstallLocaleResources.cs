@@ -262,11 +262,11 @@ public class InstallLocaleResources
     {
         if (!string.IsNullOrWhiteSpace(languageResourceMask))
         {
-            var _lsrRepository = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();
-            var toDelete = _lsrRepository.Table.Where(x => x.ResourceName.Contains(languageResourceMask)).ToList();
+            var localeStringResourceRepository = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();
+            var toDelete = localeStringResourceRepository.Table.Where(x => x.ResourceName.Contains(languageResourceMask)).ToList();
             foreach (var item in toDelete)
             {
-                await _lsrRepository.DeleteAsync(item, true);
+                await localeStringResourceRepository.DeleteAsync(item, true);
             }
         }
     }

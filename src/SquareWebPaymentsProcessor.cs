@@ -41,7 +41,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
     private readonly SquareWebPaymentsSettings _squarePaymentSettings;
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly bool _showDebugInfo;
-    private ZENDATRALogger zendaTraLogger;
+    private ZENDATRALogger _zendatraLogger;
 
     #endregion
 
@@ -71,7 +71,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
         _squarePaymentSettings = squarePaymentSettings;
         _httpContextAccessor = httpContextAccessor;
         _showDebugInfo = _squarePaymentSettings.showDebugInfo;
-        zendaTraLogger = new ZENDATRALogger(_showDebugInfo);
+        _zendatraLogger = new ZENDATRALogger(_showDebugInfo);
     }
 
     #endregion
@@ -82,9 +82,9 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
     {
         if (_showDebugInfo == true)
         {
-            if (zendaTraLogger != null)
+            if (_zendatraLogger != null)
             {
-                await zendaTraLogger.LogMessageAsync(message);            
+                await _zendatraLogger.LogMessageAsync(message);            
             }
         }        
     }
@@ -342,7 +342,7 @@ public class SquareWebPaymentsProcessor : BasePlugin, IPaymentMethod, IWidgetPlu
 
     #endregion
 
-    #region Properies
+    #region Properties
 
     /// <summary>
     /// Gets a value indicating whether capture is supported

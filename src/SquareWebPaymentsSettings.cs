@@ -1,5 +1,5 @@
 using Nop.Core.Configuration;
-using S = MelveVo.Plugin.Payments.SquareWebPayments.Domain.TransactMode;
+using MelveVo.Plugin.Payments.SquareWebPayments.Domain;
 
 namespace MelveVo.Plugin.Payments.SquareWebPayments
 {
@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments
         /// <summary>
         /// Gets or sets a value indicating transaction mode.
         /// </summary>
-        public S TransactMode { get; set; }
+        public TransactMode TransactMode { get; set; }
 
         /// <summary>
         /// Gets or sets a value indicating whether additional fee is fixed value or percentage.

@@ -60,7 +60,7 @@ public class SquareWebPaymentsLibraryViewComponent : NopViewComponent
     /// </returns>
     public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object additionalData)
     {
-        if (!((string)RouteData.Values[$"controller"]).ToLower().Contains($"checkout"))
+        if (!((string)RouteData.Values["controller"]).ToLower().Contains("checkout"))
             return Content(string.Empty);
 
         if (!await _paymentPluginManager
@@ -74,7 +74,7 @@ public class SquareWebPaymentsLibraryViewComponent : NopViewComponent
             UseSandbox = _squarePaymentSettings.UseSandbox
         };
 
-        return View($"~/Plugins/Payments.SquareWebPayments/Views/SquareWebPaymentsLibrary.cshtml", model);
+        return View("~/Plugins/Payments.SquareWebPayments/Views/SquareWebPaymentsLibrary.cshtml", model);
     }
 
     #endregion

@@ -180,11 +180,10 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Components
             }
 
             //checking if there is any plugin installed that changes the checkout from standard checkout to one page. 
-            var routeData = RouteData;
             try
             {
                 //get value of the controller inside routeData. If such a plugin is installed, the controller differs from Checkout
-                var controller = (string)routeData.Values["controller"]; //for the controller to be CheckoutOnePage, for example
+                var controller = (string)RouteData.Values["controller"]; //for the controller to be CheckoutOnePage, for example
 
                 if (!string.IsNullOrWhiteSpace(controller) && controller.Equals("Checkout", System.StringComparison.InvariantCultureIgnoreCase) == false)
                 {

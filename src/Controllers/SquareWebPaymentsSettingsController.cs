@@ -103,7 +103,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
         }
     }
 
-    private async Task<IList<string>> CheckModfiedFilesAsync()
+    private async Task<IList<string>> CheckModifiedFilesAsync()
     {
         var modifiedFiles = new List<string>();
 
@@ -178,7 +178,7 @@ public class SquareWebPaymentsSettingsController : BasePluginController
             var url = store.Url.Trim();
         }
 
-        var _squarePaymentSettings = new ConfigurationModel
+        var model = new ConfigurationModel
         {
             ActiveStoreScopeConfiguration = storeScope,
             ApplicationID = squarePaymentSettings.ApplicationID,
@@ -205,15 +205,15 @@ public class SquareWebPaymentsSettingsController : BasePluginController
             StoreUrl = _testDataPlugin.StoreUrl
         };
         // Square locations
-        if (!string.IsNullOrEmpty(_squarePaymentSettings.PersonalAccessToken))
+        if (!string.IsNullOrEmpty(model.PersonalAccessToken))
         {
             var apiService = _squarePaymentManager.CreateSquareClient(squarePaymentSettings);
-            _squarePaymentSettings.SquareVersion = apiService.SquareVersion;
+            model.SquareVersion = apiService.SquareVersion;
             // Get the available locations.
             var (locations, error) = await _squarePaymentManager.GetActiveLocationsAsync(squarePaymentSettings);
             if (string.IsNullOrWhiteSpace(error))
             {
-                _squarePaymentSettings.Locations = locations.Select(location =>
+                model.Locations = locations.Select(location =>
                 {
                     string businessName = location.BusinessName;
                     if (!location.Name.Equals(location.BusinessName))
@@ -229,9 +229,9 @@ public class SquareWebPaymentsSettingsController : BasePluginController
                 if (locations.Any() && !locations.Any(l => l.Id == squarePaymentSettings.LocationId))
                 {
                     // set default
-                    var location = locations.First(); ;
+                    var location = locations.First();
                     squarePaymentSettings.LocationId = location.Id;
-                    _squarePaymentSettings.LocationId = location.Id;
+                    model.LocationId = location.Id;
                     await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.LocationId, await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.LocationId, storeScope), storeScope, false);
                 }
             }
@@ -244,35 +244,35 @@ public class SquareWebPaymentsSettingsController : BasePluginController
 
         if (storeScope > 0)
         {
-            _squarePaymentSettings.ApplicationID_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.ApplicationID, storeScope);
-            _squarePaymentSettings.PersonalAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.PersonalAccessToken, storeScope);
-            _squarePaymentSettings.LocationId_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.LocationId, storeScope);
-            _squarePaymentSettings.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.UseSandbox, storeScope);
-            _squarePaymentSettings.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.SupportMultiCurrency, storeScope);
-            _squarePaymentSettings.EnableGooglePay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableGooglePay, storeScope);
-            _squarePaymentSettings.EnableApplePay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableApplePay, storeScope);
-            _squarePaymentSettings.EnableAfterpay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableAfterpay, storeScope);
-            _squarePaymentSettings.EnableACHBankTransfer_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableACHBankTransfer, storeScope);
-            _squarePaymentSettings.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.TransactMode, storeScope);
-            _squarePaymentSettings.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.AdditionalFee, storeScope);
-            _squarePaymentSettings.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.AdditionalFeePercentage, storeScope);
+            model.ApplicationID_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.ApplicationID, storeScope);
+            model.PersonalAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.PersonalAccessToken, storeScope);
+            model.LocationId_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.LocationId, storeScope);
+            model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.UseSandbox, storeScope);
+            model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.SupportMultiCurrency, storeScope);
+            model.EnableGooglePay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableGooglePay, storeScope);
+            model.EnableApplePay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableApplePay, storeScope);
+            model.EnableAfterpay_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableAfterpay, storeScope);
+            model.EnableACHBankTransfer_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.EnableACHBankTransfer, storeScope);
+            model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.TransactMode, storeScope);
+            model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.AdditionalFee, storeScope);
+            model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.AdditionalFeePercentage, storeScope);
         }
 
         await CheckRegistedAsync();
 
         //check if plugin modifed
-        IList<string>? modifedFiles = await CheckModfiedFilesAsync();
-        if (modifedFiles?.Any() ?? false)
+        var modifiedFiles = await CheckModifiedFilesAsync();
+        if (modifiedFiles?.Any() ?? false)
         {
             var msg = await _localizationService.GetResourceAsync("PluginModifiedError");
             this.ErrorNotification(msg);
-            foreach (var file in modifedFiles)
+            foreach (var file in modifiedFiles)
             {
                 this.ErrorNotification($"Modified file{file}");
             }
         }
 
-        return View("~/Plugins/Payments.SquareWebPayments/Views/Configure.cshtml", _squarePaymentSettings);
+        return View("~/Plugins/Payments.SquareWebPayments/Views/Configure.cshtml", model);
     }
 
     [HttpPost]

@@ -10,12 +10,12 @@ public static class StringExtensions {
         return text;
     }
 
-    public static string PrepareSquareValue(this string value, bool sanbox) {
+    public static string PrepareSquareValue(this string value, bool sandbox) {
         if (string.IsNullOrWhiteSpace(value)) {
             return string.Empty;
         }
 
-        if (sanbox) {
+        if (sandbox) {
             if (value.StartsWith("pk_")) {
                 return value;
             }

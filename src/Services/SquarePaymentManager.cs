@@ -362,7 +362,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Services
                 : await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amountToRefund, currencyCurrent);
 
             if (shoppingCartSettings.RoundPricesDuringCalculation)
-                amountToRefund = await Nop.Core.Infrastructure.EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amountToRefund, currencyCurrent);
+                amountToRefund = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amountToRefund, currencyCurrent);
 
             var sb = new StringBuilder();
 

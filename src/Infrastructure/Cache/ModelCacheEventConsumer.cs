@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.SquareWebPayments.Infrastructure.Cache
     {
         #region Account
 
-        public const string THEMES_PATH = ("MelveVo.Themes_Path-{0}-{1}");
+        public const string THEMES_PATH = "MelveVo.Themes_Path-{0}-{1}";
         public static CacheKey THEMES_PATH_CacheKey => new CacheKey("MelveVo.THEMES_PATH");
 
         #endregion
